@@ -25,6 +25,8 @@ namespace SolriLin
                 FileName = helper_path + "\\thxsahelper.exe"                
             };
             Process.Start(psi);         
+            new RetrieveRegistryInfo();
+            Application.Run(new SystrayExtension());
         }
     }
 }

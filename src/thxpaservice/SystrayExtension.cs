@@ -62,6 +62,11 @@ namespace SolriLin
             }
         }
 
+        private void Connection_ServiceClosed(AppServiceConnection sender, AppServiceClosedEventArgs args)
+        {
+            connection = null;
+        }
+
         private async void OpenApp(object sender, EventArgs e)
         {         
             var appEntries = await Package.Current.GetAppListEntriesAsync();
@@ -100,6 +105,7 @@ namespace SolriLin
             message.Add("exit", "");
             await SendMessageAsync(message);
 
+            notifyIcon.Visible = false;
             Application.Exit();
         }
         

@@ -29,6 +29,10 @@ namespace SolriLin
                 await connection.OpenAsync();
             }
         }
+        private void Connection_ServiceClosed(AppServiceConnection sender, AppServiceClosedEventArgs args)
+        {
+            connection = null;
+        }
         private void CreateProfileIDRegistry()
         {
             var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName) + "\\External\\";
