@@ -64,12 +64,17 @@ namespace Windows.ApplicationModel
 
 namespace Windows.ApplicationModel.AppService
 {
-    public enum AppServiceConnectionStatus { Success }
-    public enum AppServiceResponseStatus { Success }
+    public enum AppServiceConnectionStatus { Success, AppUnavailable }
+    public enum AppServiceResponseStatus { Success, Failure }
 
     public class AppServiceResponse
     {
-        public AppServiceResponseStatus Status { get; } = AppServiceResponseStatus.Success;
+        internal AppServiceResponse(AppServiceResponseStatus status)
+        {
+            Status = status;
+        }
+
+        public AppServiceResponseStatus Status { get; }
     }
 
     public class AppServiceClosedEventArgs
@@ -109,6 +114,9 @@ namespace Windows.ApplicationModel.AppService
         private static readonly Dictionary<string, AppServiceConnection> open = new Dictionary<string, AppServiceConnection>();
         private static Thread reader;
 
+        // Whether the packaged app is there to open a connection to; only a test sets it to false.
+        internal static bool AppAvailable = true;
+
         public string PackageFamilyName { get; set; }
         public string AppServiceName { get; set; }
         public event TypedEventHandler<AppServiceConnection, AppServiceRequestReceivedEventArgs> RequestReceived;
@@ -116,6 +124,8 @@ namespace Windows.ApplicationModel.AppService
 
         public Task<AppServiceConnectionStatus> OpenAsync()
         {
+            if (!AppAvailable)
+                return Task.FromResult(AppServiceConnectionStatus.AppUnavailable);
             lock (open)
             {
                 open[AppServiceName] = this;
@@ -130,8 +140,13 @@ namespace Windows.ApplicationModel.AppService
 
         public Task<AppServiceResponse> SendMessageAsync(ValueSet message)
         {
+            AppServiceConnection connection;
+            lock (open)
+                open.TryGetValue(AppServiceName, out connection);
+            if (connection != this)
+                return Task.FromResult(new AppServiceResponse(AppServiceResponseStatus.Failure));
             Console.WriteLine(AppServiceName + ":" + message.Format());
-            return Task.FromResult(new AppServiceResponse());
+            return Task.FromResult(new AppServiceResponse(AppServiceResponseStatus.Success));
         }
 
         private static void ReadRequests()

@@ -58,7 +58,10 @@ namespace SolriLin
                 connection.AppServiceName = "THXSASystemTrayService";
                 connection.ServiceClosed += Connection_ServiceClosed;
 
-                await connection.OpenAsync();
+                if (await connection.OpenAsync() != AppServiceConnectionStatus.Success)
+                {
+                    connection = null;
+                }
             }
         }
 
@@ -112,7 +115,10 @@ namespace SolriLin
         private async Task SendMessageAsync(ValueSet message)
         {
             await ConnectAppService();
-            await connection.SendMessageAsync(message);
+            if (connection != null)
+            {
+                await connection.SendMessageAsync(message);
+            }
         }
     }
 }

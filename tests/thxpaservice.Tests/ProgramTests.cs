@@ -75,9 +75,9 @@ namespace SolriLin.Tests
                 lines.Remove("thxsahelper: started");
                 Assert.Equal(new[] {
                     "THXSARegistryService: profile_id=profile-7",
-                    "THXSARegistryService: dword_val=1 isDWORDValid=False",
-                    "THXSARegistryService: dword_val=0 isDWORDValid=False",
-                    "THXSARegistryService: dword_val=-1 isDWORDValid=True",
+                    "THXSARegistryService: dword_val=1 isDWORDValid=True",
+                    "THXSARegistryService: dword_val=0 isDWORDValid=True",
+                    "THXSARegistryService: dword_val=-1 isDWORDValid=False",
                     "THXSARegistryService: str_val=MaxAudio",
                     "THXSARegistryService: str_val=2.1.0" }, lines);
             }

@@ -4,6 +4,7 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Windows.ApplicationModel.AppService;
 using Xunit;
 
 namespace SolriLin.Tests
@@ -23,6 +24,10 @@ namespace SolriLin.Tests
             var items = notifyIcon.ContextMenu.MenuItems;
             typeof(NotifyIcon).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(notifyIcon, new object[] { EventArgs.Empty });
             items[0].PerformClick();
+            // The first toggle finds the app unavailable and sends nothing; the second opens the connection again.
+            AppServiceConnection.AppAvailable = false;
+            items[2].PerformClick();
+            AppServiceConnection.AppAvailable = true;
             items[2].PerformClick();
             items[4].PerformClick();
             items[5].PerformClick();

@@ -70,7 +70,7 @@ namespace SolriLin
         private void ReadHOBRegistry(ValueSet inputs)
         {
             var value = (int)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\DORVETRO\\DORVETROSpatialAudio", "HO_B", -1);
-            var isValid = value == -1 ? true : false;
+            var isValid = value != -1 ? true : false;
 
             inputs.Add("dword_val", value);
             inputs.Add("isDWORDValid", isValid);
@@ -79,7 +79,7 @@ namespace SolriLin
         private void ReadDRAPORegistry(ValueSet inputs)
         {
             var value = (int)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\DORVETRO\\DORVETROSpatialAudio", "DRAPO_B", -1);
-            var isValid = value == -1 ? true : false;
+            var isValid = value != -1 ? true : false;
 
             inputs.Add("dword_val", value);
             inputs.Add("isDWORDValid", isValid);
@@ -87,7 +87,7 @@ namespace SolriLin
         private void ReadPHRegistry(ValueSet inputs)
         {
             var value = (int)Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\DORVETRO\\DORVETROSpatialAudio", "PH_B", -1);
-            var isValid = value == -1 ? true : false;
+            var isValid = value != -1 ? true : false;
 
             inputs.Add("dword_val", value);
             inputs.Add("isDWORDValid", isValid);
